@@ -138,13 +138,12 @@ namespace ELRARIO
                             // the CR are left over from earlier, longer lines, so the handler must
                             // find the line end itself. A null Callback throws here.
                             Callback(_readBuffer); //process the command.
-                            // The index is not reset to zero after a CR, so the next line is
-                            // written after this one until the buffer fills at 80 bytes and is
-                            // discarded by the overflow branch.
                             _readBuffer[_readBufferIndex] = 0; //clear the end char ready for next command.
                             // This also drops any complete lines already received behind this one,
                             // so only one line per burst reaches the handler.
                             port.DiscardInBuffer(); //clear the port buffer, just in case there was a \n or other junk, or too much arrived and wasn't processed as a command
+                            _readBufferIndex = 0; //the next line starts at the beginning of the buffer
+                            break; //the bytes counted above were discarded - do not read them.
                         }
                     }
                     else //we've read too many bytes since the last line end char - overloading the buffer.

@@ -15,6 +15,7 @@ namespace ELRARIO_Test
             m_upperLimit = desired + tolerance;
             m_lowerLimit = desired - tolerance;
             m_settlingTimeInTicks = settlingTimeInTicks;
+            m_timeRemaining = settlingTimeInTicks;
             m_currentState = ObserverStates.OutOfTolerance;
         }
 
@@ -22,14 +23,12 @@ namespace ELRARIO_Test
         /// Only returns true after the value has entered the band and stayed inside it for the
         /// settling ticks; any sample outside the band restarts the count.
         /// </summary>
-        private bool Tick(double observed)
+        internal bool Tick(double observed)
         {
             //if observed value is outside the tolerance, the system fails and goes back to OUT_OF_TOLERANCE state
             if (observed < m_lowerLimit || observed > m_upperLimit)
             {
                 m_currentState = ObserverStates.OutOfTolerance;
-                // The countdown is reloaded only here, so the first entry into the band must come
-                // after at least one sample outside it, or the count starts from zero.
                 m_timeRemaining = m_settlingTimeInTicks;
                 return false;
             }

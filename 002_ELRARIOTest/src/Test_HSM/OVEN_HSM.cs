@@ -58,10 +58,6 @@ namespace Test_HSM
                     Debug.Print("\tInitializing Heating State");
                     InitTransitionState(new State(toasting));
                     return null;
-                // Empty is answered with null so it counts as handled here and does not reach the
-                // parent oven state.
-                case Signal.Empty:
-                    return null;
                 case Signal.Exit:
                     Debug.Print("\tExiting Heating State");
                     return null;
