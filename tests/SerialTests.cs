@@ -67,7 +67,10 @@ namespace Tests
                 Assert.Empty(lines);
             }
         }
+    }
 
+    public class ObserverTests
+    {
         [Fact]
         public void ObserverSettlesOnlyAfterStayingInTheBand()
         {
