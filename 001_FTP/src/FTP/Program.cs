@@ -38,6 +38,7 @@ namespace FTP
                     break;
                 }
                 Debug.Print(">> NO CONNECTION <<");
+                wifi.JoinNetwork();
                 Thread.Sleep(4000);
             }
 

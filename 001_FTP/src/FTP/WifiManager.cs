@@ -62,13 +62,12 @@ namespace FTP
             // Enable the wi-fi adapter. The constructor takes the SPI module, the control pins and the clock rate as arguments.
             if (_useDebug) Debug.Print("Enable WiFi Adapter");
             _wifi = new WiFiRS9110(SPI.SPI_module.SPI2, (Cpu.Pin)10, (Cpu.Pin)18, (Cpu.Pin)20, 4000);
+            if (!_wifi.IsOpen) _wifi.Open();
+            _wifi.NetworkAddressChanged += new NetworkInterfaceExtension.NetworkAddressChangedEventHandler(wifi_NetworkAddressChanged);
+            _wifi.WirelessConnectivityChanged += new WiFiRS9110.WirelessConnectivityChangedEventHandler(wifi_WirelessConnectivityChanged);
+            NetworkInterfaceExtension.AssignNetworkingStackTo(_wifi);
             if (infrastructure == InfrastructureType.AP)
             {
-                if (!_wifi.IsOpen) _wifi.Open();
-                _wifi.NetworkAddressChanged += new NetworkInterfaceExtension.NetworkAddressChangedEventHandler(wifi_NetworkAddressChanged);
-                _wifi.WirelessConnectivityChanged += new WiFiRS9110.WirelessConnectivityChangedEventHandler(wifi_WirelessConnectivityChanged);
-                NetworkInterfaceExtension.AssignNetworkingStackTo(_wifi);
-
                 // connecting to AP infrastructure
                 if (connection == ConnectionType.DHCP)
                 {
@@ -80,12 +79,12 @@ namespace FTP
                 {
                     _wifi.NetworkInterface.EnableStaticIP("203.0.113.58", "255.255.254.0", "203.0.113.1");
                 }
+                JoinNetwork();
             }
             else // infrastrucure does not exsit, create an Ad Hoc
             {
                 _wifi.StartAdHocHost("ELRARIO-AD-HOC", SecurityMode.Open, "", 10);
             }
-            JoinNetwork();
         }
 
         private void WiFiAvailable()
@@ -104,7 +103,7 @@ namespace FTP
         }
 
 
-        private void JoinNetwork()
+        public void JoinNetwork()
         {
             try
             {
