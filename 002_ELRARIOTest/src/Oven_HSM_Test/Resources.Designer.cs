@@ -15,8 +15,7 @@ namespace Oven_HSM_Test {
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(manager, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Oven_HSM_Test.Resources", typeof(Resources).Assembly);
-                    manager = temp;
+                    manager = new global::System.Resources.ResourceManager("Oven_HSM_Test.Resources", typeof(Resources).Assembly);
                 }
                 return manager;
             }
