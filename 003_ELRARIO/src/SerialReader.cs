@@ -63,9 +63,9 @@ namespace ELRARIO
             _port.Write(bytes, 0, bytes.Length);
         }
 
-        public void Send(byte[] _buffer)
+        public void Send(byte[] buffer)
         {
-            _port.Write(_buffer, 0, _buffer.Length);
+            _port.Write(buffer, 0, buffer.Length);
         }
 
         /// <summary>
